@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Kjs.AppLife.Update;
 using DevExpress.LookAndFeel;
-using DevExpress.Utils;
 
 namespace DBConvert
 {

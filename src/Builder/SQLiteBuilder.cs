@@ -46,7 +46,8 @@ namespace DBConvert.Builder
                         {
                             DataColumn column = table.Columns.Add();
                             column.ColumnName = columnInfo["name"].ToString();
-                            if (Convert.ToInt32(columnInfo["pk"]) == 1)
+                            // pk is the column's place in the key: 1, 2, ... for a key of several columns.
+                            if (Convert.ToInt32(columnInfo["pk"]) > 0)
                                 primaries.Add(column);
                             // Types are lowercased and compared exactly, so "INTEGER" matches but
                             // "bigint" or "varchar(50)" does not. An unmatched column keeps
@@ -253,7 +254,7 @@ namespace DBConvert.Builder
                         ColumnSQL += " NOT NULL";
                     foreach (DataColumn dc in Table.PrimaryKey)
                     {
-                        if (dc.ColumnName == column.ColumnName)
+                        if (dc.ColumnName == column.ColumnName && Table.PrimaryKey.Length == 1)
                             ColumnSQL += " PRIMARY KEY";
                     }
                     // The separator depends on firstColumn rather than the index, so skipped
@@ -264,6 +265,9 @@ namespace DBConvert.Builder
                     firstColumn = false;
                 }
             }
+            // A key of several columns is declared once, after the columns.
+            if (Table.PrimaryKey.Length > 1)
+                SQL += String.Format(",PRIMARY KEY (\"{0}\")", String.Join("\",\"", Array.ConvertAll(Table.PrimaryKey, dc => dc.ColumnName.Replace("\"", "\"\""))));
             SQL += ");";
             Trace.WriteLine(SQL);
             this.ExecSQL(Connection, SQL);

@@ -134,7 +134,7 @@ namespace DBConvert
             this.grpSource.Controls.Add(this.Source);
             this.grpSource.Location = new System.Drawing.Point(12, 12);
             this.grpSource.Name = "grpSource";
-            this.grpSource.Size = new System.Drawing.Size(370, 275);
+            this.grpSource.Size = new System.Drawing.Size(400, 300);
             this.grpSource.TabIndex = 0;
             this.grpSource.TabStop = false;
             this.grpSource.Text = "Source";
@@ -143,15 +143,15 @@ namespace DBConvert
             // 
             this.Source.Location = new System.Drawing.Point(6, 16);
             this.Source.Name = "Source";
-            this.Source.Size = new System.Drawing.Size(357, 255);
+            this.Source.Size = new System.Drawing.Size(390, 280);
             this.Source.TabIndex = 0;
             // 
             // grpDestination
             // 
             this.grpDestination.Controls.Add(this.Destination);
-            this.grpDestination.Location = new System.Drawing.Point(388, 12);
+            this.grpDestination.Location = new System.Drawing.Point(418, 12);
             this.grpDestination.Name = "grpDestination";
-            this.grpDestination.Size = new System.Drawing.Size(370, 275);
+            this.grpDestination.Size = new System.Drawing.Size(400, 300);
             this.grpDestination.TabIndex = 1;
             this.grpDestination.TabStop = false;
             this.grpDestination.Text = "Destination";
@@ -160,12 +160,12 @@ namespace DBConvert
             // 
             this.Destination.Location = new System.Drawing.Point(6, 16);
             this.Destination.Name = "Destination";
-            this.Destination.Size = new System.Drawing.Size(357, 255);
+            this.Destination.Size = new System.Drawing.Size(390, 280);
             this.Destination.TabIndex = 0;
             // 
             // btnConvert
             // 
-            this.btnConvert.Location = new System.Drawing.Point(683, 297);
+            this.btnConvert.Location = new System.Drawing.Point(743, 318);
             this.btnConvert.Name = "btnConvert";
             this.btnConvert.Size = new System.Drawing.Size(75, 23);
             this.btnConvert.TabIndex = 2;
@@ -178,7 +178,7 @@ namespace DBConvert
             this.AcceptButton = this.btnConvert;
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(770, 332);
+            this.ClientSize = new System.Drawing.Size(830, 353);
             this.Controls.Add(this.btnConvert);
             this.Controls.Add(this.grpDestination);
             this.Controls.Add(this.grpSource);

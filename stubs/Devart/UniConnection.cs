@@ -293,8 +293,10 @@ namespace Devart.Data.Universal
 
         private DbDataAdapter CreateAdapter()
         {
+            // The command first: it makes the connection, which picks the provider.
+            IDbCommand select = this.command.CreateNative();
             DbDataAdapter adapter = this.command.Connection.CreateDataAdapter();
-            ((IDbDataAdapter)adapter).SelectCommand = this.command.CreateNative();
+            ((IDbDataAdapter)adapter).SelectCommand = select;
             return adapter;
         }
     }

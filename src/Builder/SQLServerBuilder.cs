@@ -485,11 +485,11 @@ namespace DBConvert.Builder
                         sqlColumn += " NOT NULL";
                     }
 
-                    // A primary-key column gets PRIMARY KEY inline. With a composite key this
-                    // appears on several columns, which SQL Server rejects.
+                    // A single primary-key column gets PRIMARY KEY inline; a composite key is
+                    // declared once after the columns.
                     foreach (DataColumn column2 in Table.PrimaryKey)
                     {
-                        if (column2.ColumnName == column.ColumnName)
+                        if (column2.ColumnName == column.ColumnName && Table.PrimaryKey.Length == 1)
                         {
                             sqlColumn += " PRIMARY KEY";
                         }
@@ -506,6 +506,11 @@ namespace DBConvert.Builder
                         sql += sqlColumn;
                     }
                 }
+            }
+
+            if (Table.PrimaryKey.Length > 1)
+            {
+                sql += string.Format(",PRIMARY KEY (\"{0}\")", string.Join("\",\"", Table.PrimaryKey.Select(key => key.ColumnName)));
             }
 
             sql += ");";
@@ -531,11 +536,10 @@ namespace DBConvert.Builder
             for (int i = 0; i < Table.Columns.Count; i++)
             {
                 if (i > 0) result += ",";
-                // Binary values are wrapped in CONVERT(varbinary, ?). Without a length, varbinary
-                // defaults to 30 bytes, so longer values may be cut short.
+                // Binary values are wrapped in CONVERT(varbinary(max), ?), so they are kept whole.
                 if (Table.Columns[i].DataType == typeof(byte[]))
                 {
-                    result += "CONVERT(varbinary, ?)";
+                    result += "CONVERT(varbinary(max), ?)";
                 }
                 else
                 {

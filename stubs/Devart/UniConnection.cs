@@ -109,15 +109,16 @@ namespace Devart.Data.Universal
             }
             DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
             builder["Data Source"] = this.DataSource ?? string.Empty;
-            if (!string.IsNullOrEmpty(this.Password))
-                builder["Password"] = this.Password;
             if (this.Provider == "SQLite")
             {
-                // GUIDs are kept as 36-character text and dates read back from their text.
+                // Debian's SQLite has no encryption, so a password is not handed on. GUIDs are
+                // kept as 36-character text and dates read back from their text.
                 builder["BinaryGUID"] = false;
                 builder["DateTimeFormat"] = "InvariantCulture";
                 return new SQLiteConnection(builder.ConnectionString);
             }
+            if (!string.IsNullOrEmpty(this.Password))
+                builder["Password"] = this.Password;
             this.uniProvider = FindProvider(this.Provider);
             IDbConnection connection = this.uniProvider.CreateConnection();
             connection.ConnectionString = builder.ConnectionString;

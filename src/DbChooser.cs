@@ -33,11 +33,6 @@ namespace DBConvert
             }
         }
 
-        private void lbDatabases_DoubleClick(object sender, System.EventArgs e)
-        {
-            this.DialogResult = DialogResult.OK;
-        }
-
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -61,7 +56,6 @@ namespace DBConvert
             this.lbDatabases.Name = "lbDatabases";
             this.lbDatabases.Size = new System.Drawing.Size(260, 199);
             this.lbDatabases.TabIndex = 0;
-            this.lbDatabases.DoubleClick += new System.EventHandler(this.lbDatabases_DoubleClick);
             // 
             // btnOK
             // 

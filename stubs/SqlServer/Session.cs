@@ -15,6 +15,7 @@ namespace SqlServerStandIn
     public class Session : IDisposable
     {
         private const RegexOptions Ignore = RegexOptions.IgnoreCase;
+        private static readonly Regex SchemaOnlySet = new Regex(@"\G\sSET\s+(FMTONLY|NO_BROWSETABLE)\s", Ignore);
 
         /// <summary>Each catalog: its columns, and the SELECT that fills it from the current database.</summary>
         private static readonly string[][] Catalogs =
@@ -201,7 +202,7 @@ namespace SqlServerStandIn
                     closing = c;
                 else if (c == '[')
                     closing = ']';
-                else if (c == ';' || char.IsWhiteSpace(c) && Regex.IsMatch(batch.Substring(i), @"^\sSET\s+(FMTONLY|NO_BROWSETABLE)\s", Ignore))
+                else if (c == ';' || SchemaOnlySet.IsMatch(batch, i))
                 {
                     statements.Add(batch.Substring(start, i - start).Trim());
                     start = i + 1;

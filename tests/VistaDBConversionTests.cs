@@ -94,6 +94,37 @@ namespace DBConvert.Tests
         }
 
         [Fact]
+        public void VistaDBImageColumnBytesReachSqliteAndVistaDB()
+        {
+            DataSet schema = new DataSet();
+            DataTable staff = schema.Tables.Add("Staff");
+            staff.Columns.Add("Id", typeof(int));
+            staff.Columns.Add("Name", typeof(string)).MaxLength = 20;
+            staff.Columns.Add("Photo", typeof(System.Drawing.Bitmap));
+            string vistaDB = TestData.NewPath(".vdb5");
+            UniConnection connection = new UniConnection { Provider = "VistaDB5", DataSource = vistaDB };
+            new VistaDBBuilder().CreateDatabase(connection, schema);
+            byte[] photo = { 0, 1, 2, 255, 0, 39 };
+            connection.Open();
+            new VistaDBBuilder().ExecSQL(connection, "INSERT INTO [Staff] ([Id],[Name],[Photo]) VALUES (?,?,?)", 1, "Ann", photo);
+            new VistaDBBuilder().ExecSQL(connection, "INSERT INTO [Staff] ([Id],[Name]) VALUES (?,?)", 2, "Bob");
+            connection.Close();
+
+            foreach (string destination in new[] { TestData.NewPath(".db"), TestData.NewPath(".vdb5") })
+            {
+                TestData.StorePanel("Source", TestData.VistaDB, vistaDB);
+                TestData.StorePanel("Destination", destination.EndsWith(".db") ? TestData.SQLite : TestData.VistaDB, destination);
+
+                TestData.Convert();
+
+                DataTable rows = TestData.Query(destination, "SELECT Name, Photo FROM Staff ORDER BY Id");
+                Assert.Equal(new object[] { "Ann", "Bob" }, rows.Rows.Cast<DataRow>().Select(r => r["Name"]));
+                Assert.Equal(photo, rows.Rows[0]["Photo"]);
+                Assert.True(rows.Rows[1].IsNull("Photo"));
+            }
+        }
+
+        [Fact]
         public void CreateTableMapsEachTypeAndDefinesSeedAndCompositeKey()
         {
             DataSet schema = new DataSet();

@@ -230,8 +230,8 @@ namespace DBConvert.Builder
                 Trace.WriteLine(String.Format("{0} is {1}", column.ColumnName, column.DataType.Name));
                 string columnName = column.ColumnName.Replace("\"", "\"\"");
                 string ColumnSQL = String.Empty;
-                // Columns of any other type, such as byte[] or float, get no SQL and are left out
-                // of the created table.
+                // Columns of any other type, such as float, get no SQL and are left out of the
+                // created table.
                 if (column.DataType == typeof(string))
                     ColumnSQL = String.Format("\"{0}\" nvarchar({1})", columnName, column.MaxLength);
                 if (column.DataType == typeof(Guid))
@@ -244,7 +244,7 @@ namespace DBConvert.Builder
                     ColumnSQL = String.Format("\"{0}\" money", columnName);
                 if (column.DataType == typeof(bool))
                     ColumnSQL = String.Format("\"{0}\" bit", columnName);
-                if (column.DataType == typeof(Bitmap))
+                if ((column.DataType == typeof(Bitmap)) || (column.DataType == typeof(byte[])))
                     ColumnSQL = String.Format("\"{0}\" image", columnName);
                 if (column.DataType == typeof(double))
                     ColumnSQL = String.Format("\"{0}\" double precision", columnName);

@@ -148,7 +148,7 @@ namespace DBConvert.Builder
                     tableSchema.AddColumn(column.ColumnName, VistaDBType.Bit);
                 }
 
-                if (column.DataType == typeof(System.Drawing.Bitmap))
+                if (column.DataType == typeof(System.Drawing.Bitmap) || column.DataType == typeof(byte[]))
                 {
                     // A length of -1 is passed for Image columns to mark them as unbounded.
                     tableSchema.AddColumn(column.ColumnName, VistaDBType.Image, -1);
@@ -160,7 +160,7 @@ namespace DBConvert.Builder
                 }
 
                 // This runs for every column, even one whose type had no AddColumn branch. Such a
-                // column, byte[] for example, would have no matching column in tableSchema.
+                // column, float for example, would have no matching column in tableSchema.
                 tableSchema.DefineColumnAttributes(column.ColumnName, column.AllowDBNull, false, false, false, null);
 
                 if (column.AutoIncrement)

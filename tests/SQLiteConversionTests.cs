@@ -37,7 +37,7 @@ namespace DBConvert.Tests
             Assert.Equal(1.5, ann["Score"]);
             Assert.Equal(true, ann["Active"]);
             Assert.Equal(12.34m, Convert.ToDecimal(ann["Balance"]));
-            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 0), ann["Joined"]);
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), ann["Joined"]);
             Assert.Equal("6f9619ff-8b86-d011-b42d-00c04fc964ff", ann["Ref"].ToString());
             Assert.True(customers.Rows[1].IsNull("Notes"));
             Assert.True(customers.Rows[1].IsNull("Joined"));
@@ -88,16 +88,16 @@ namespace DBConvert.Tests
             {
                 Exception error = Assert.ThrowsAny<Exception>(() => builder.ExecSQL(connection, "INSERT INTO t VALUES (?,?,?)", "x", 1));
                 Assert.Equal("Parameter count mismatch", error.Message);
-                builder.ExecSQL(connection, "INSERT INTO t VALUES (?,?,?) -- '?'", "it's ?", null, new DateTime(2020, 5, 6, 14, 30, 0));
+                builder.ExecSQL(connection, "INSERT INTO t VALUES (?,?,?) -- '?'", "it's ?", null, new DateTime(2020, 5, 6, 14, 30, 15, 250));
             }
             finally
             {
                 connection.Close();
             }
-            DataRow row = TestData.Query(path, "SELECT a, b, CAST(c AS text) AS c FROM t").Rows[0];
+            DataRow row = TestData.Query(path, "SELECT a, b, c FROM t").Rows[0];
             Assert.Equal("it's ?", row["a"]);
             Assert.True(row.IsNull("b"));
-            Assert.Equal("05/06/2020 02:30 PM", row["c"]);
+            Assert.Equal(new DateTime(2020, 5, 6, 14, 30, 15, 250), row["c"]);
         }
     }
 }

@@ -96,7 +96,7 @@ namespace DBConvert.Tests
             Assert.True(schema.Tables["Customers"].Columns["Notes"].AllowDBNull);
             DataTable customers = this.server.Query(shop, "SELECT * FROM [Customers] ORDER BY [Id]");
             Assert.Equal(new object[] { "Ann", "Bob", "Cy" }, customers.Rows.Cast<DataRow>().Select(r => r["Name"]));
-            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 0), customers.Rows[0]["Joined"]);
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), customers.Rows[0]["Joined"]);
             Assert.Equal(new Guid("6f9619ff-8b86-d011-b42d-00c04fc964ff"), customers.Rows[0]["Ref"]);
             Assert.Equal(12.34m, customers.Rows[0]["Balance"]);
             Assert.True(customers.Rows[1].IsNull("Balance"));
@@ -128,7 +128,7 @@ namespace DBConvert.Tests
             DataTable customers = new SQLiteBuilder().GetData(new UniConnection { Provider = "SQLite", DataSource = copy }, "SELECT * FROM [Customers] ORDER BY [Id]");
             Assert.Equal(3, customers.Rows.Count);
             Assert.Equal("long notes", customers.Rows[0]["Notes"]);
-            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 0), customers.Rows[0]["Joined"]);
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), customers.Rows[0]["Joined"]);
 
             UniConnection connection = this.server.Connection(shop);
             connection.Open();

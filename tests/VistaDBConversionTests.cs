@@ -39,7 +39,7 @@ namespace DBConvert.Tests
             UniConnection connection = new UniConnection { Provider = "VistaDB5", DataSource = vistaDB };
             DataTable rows = new VistaDBBuilder().GetData(connection, "SELECT * FROM [Customers] ORDER BY [Id]");
             Assert.Equal(new object[] { "Ann", "Bob", "Cy" }, rows.Rows.Cast<DataRow>().Select(r => r["Name"]));
-            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 0), rows.Rows[0]["Joined"]);
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), rows.Rows[0]["Joined"]);
             Assert.Equal(new Guid("6f9619ff-8b86-d011-b42d-00c04fc964ff"), rows.Rows[0]["Ref"]);
             Assert.Equal(12.34m, rows.Rows[0]["Balance"]);
             Assert.True(rows.Rows[1].IsNull("Score"));
@@ -66,7 +66,7 @@ namespace DBConvert.Tests
             Assert.Equal(new[] { "int", "nvarchar(-1)", "nvarchar(-1)", "int", "double precision", "bit", "money", "datetime", "char(36)" }, columns.Rows.Cast<DataRow>().Select(r => r["type"].ToString()), StringComparer.OrdinalIgnoreCase);
             DataTable rows = new SQLiteBuilder().GetData(new UniConnection { Provider = "SQLite", DataSource = sqlite }, "SELECT * FROM [Customers] ORDER BY [Id]");
             Assert.Equal(3, rows.Rows.Count);
-            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 0), rows.Rows[0]["Joined"]);
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), rows.Rows[0]["Joined"]);
             Assert.Equal(2, TestData.Query(sqlite, "SELECT * FROM OrderLines").Rows.Count);
         }
 

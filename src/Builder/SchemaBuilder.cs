@@ -82,7 +82,9 @@ namespace DBConvert.Builder
                             Command.Parameters[i].Value = x;
                         }
                         else
-                            Command.Parameters[i].Value = String.Format("{0:MM/dd/yyyy hh:mm tt}", Parameters[i]);
+                            // A date is handed on as a DateTime, so seconds and fractions are kept
+                            // and no culture's format is involved.
+                            Command.Parameters[i].Value = Parameters[i];
                 }
                 Result = Command.ExecuteNonQuery();
             }

@@ -153,9 +153,16 @@ namespace DBConvert
         {
             if (this.cbxProvider.Text == "SQL Server")
             {
-                // Connection failures from GetTableNames are not caught here.
-                var dbs = this.GetTableNames();
-                this.edtDatabase.Text = DbChooser.ChooseDb(dbs, this.edtDatabase.Text);
+                // A connection failure is shown in a message box, and the field keeps its text.
+                try
+                {
+                    var dbs = this.GetTableNames();
+                    this.edtDatabase.Text = DbChooser.ChooseDb(dbs, this.edtDatabase.Text);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
             }
             else
             {
@@ -218,8 +225,8 @@ namespace DBConvert
                 }
                 else
                 {
-                    connectionString = string.Format("{0};User ID={1};Password={2}",
-                         connectionString, this.edtUser.Text, this.edtPassword.Text);
+                    // The builder quotes a user or password that holds ';', '=' or quotes.
+                    connectionString = new SqlConnectionStringBuilder(connectionString) { UserID = this.edtUser.Text, Password = this.edtPassword.Text }.ConnectionString;
                 }
 
                 string StrSQL = "SELECT name FROM master.sys.databases WHERE database_id>4 ORDER BY name";

@@ -60,9 +60,12 @@ namespace DBConvert.Tests
         public void SQLiteSchemaMapsTypesKeysAndAutoIncrement()
         {
             string source = TestData.CreateSqliteSource();
+            TestData.Execute(source, "CREATE TABLE [Memos] ([Bare] nvarchar, [Big] bigint)");
             DataSet schema = new SQLiteBuilder().CreateSchema(new UniConnection { Provider = "SQLite", DataSource = source });
 
-            Assert.Equal(new[] { "Customers", "OrderLines" }, schema.Tables.Cast<DataTable>().Select(t => t.TableName));
+            Assert.Equal(new[] { "Customers", "Memos", "OrderLines" }, schema.Tables.Cast<DataTable>().Select(t => t.TableName));
+            DataColumnCollection memos = schema.Tables["Memos"].Columns;
+            Assert.Equal(new object[] { -1, typeof(long) }, new object[] { memos["Bare"].MaxLength, memos["Big"].DataType });
             DataTable customers = schema.Tables["Customers"];
             Assert.Equal(new[] { typeof(int), typeof(string), typeof(string), typeof(int), typeof(double), typeof(bool), typeof(decimal), typeof(DateTime), typeof(Guid) },
                 customers.Columns.Cast<DataColumn>().Select(c => c.DataType));

@@ -4,6 +4,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using DBConvert.Builder;
 using Devart.Data.Universal;
@@ -86,7 +88,7 @@ namespace DBConvert.Tests
             byte[] picture = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
             string pictures = NewName();
             TestData.StorePanel("Source", TestData.VistaDB, CreateVistaDBWithImage(picture));
-            this.server.StorePanel("Destination", pictures);
+            TestData.StorePanel("Destination", TestData.SqlServer, pictures, "127.0.0.1", this.server.Server.Port, "sa", "se;cret='x");
             TestData.Convert();
 
             DataSet schema = new SQLServerBuilder().CreateSchema(this.server.Connection(shop));
@@ -116,6 +118,12 @@ namespace DBConvert.Tests
             this.server.StorePanel("Destination", shop);
             TestData.StorePanel("Source", TestData.SQLite, TestData.CreateSqliteSource());
             TestData.Convert();
+            UniConnection connection = this.server.Connection(shop);
+            SQLServerBuilder builder = new SQLServerBuilder();
+            connection.Open();
+            builder.ExecSQL(connection, "CREATE TABLE [Ledger] ([Id] bigint, [Code] char(5), [Title] varchar(40), [Memo] ntext, [Amount] decimal(12,3), [Booked] date)");
+            builder.ExecSQL(connection, "INSERT INTO [Ledger] VALUES (?,?,?,?,?,?)", 5000000000L, "AB001", "First", "a memo", 1234.567m, new DateTime(2024, 3, 4));
+            connection.Close();
 
             string copy = TestData.NewPath(".db");
             this.server.StorePanel("Source", shop);
@@ -129,13 +137,14 @@ namespace DBConvert.Tests
             Assert.Equal(3, customers.Rows.Count);
             Assert.Equal("long notes", customers.Rows[0]["Notes"]);
             Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), customers.Rows[0]["Joined"]);
+            DataRow ledger = TestData.Query(copy, "SELECT * FROM Ledger").Rows[0];
+            Assert.Equal(new object[] { 5000000000L, "AB001", "First", "a memo", 1234.567m, new DateTime(2024, 3, 4) }, ledger.ItemArray);
 
-            UniConnection connection = this.server.Connection(shop);
             connection.Open();
-            new SQLServerBuilder().ExecSQL(connection, "CREATE TABLE [Big] ([Id] bigint)");
+            builder.ExecSQL(connection, "CREATE TABLE [Doc] ([Body] xml)");
             connection.Close();
             Exception error = Assert.ThrowsAny<Exception>(() => TestData.Convert());
-            Assert.Equal("Unrecognized type 'bigint'", error.Message);
+            Assert.Equal("Unrecognized type 'xml'", error.Message);
         }
 
         [Fact]
@@ -161,6 +170,25 @@ namespace DBConvert.Tests
 
             this.ChooseInDialog(editor, names[0], "btnCancel");
             Assert.Equal(names[1], editor.Controls["edtDatabase"].Text);
+
+            // A port where no SQL Server answers: the error is shown, and the field keeps its text.
+            TcpListener other = new TcpListener(IPAddress.Loopback, 0);
+            other.Start();
+            other.BeginAcceptTcpClient(result => other.EndAcceptTcpClient(result).Close(), null);
+            editor.Connection = new UniConnection { Provider = "SQL Server", DataSource = "127.0.0.1", Port = ((IPEndPoint)other.LocalEndpoint).Port, UserId = "sa", Password = "secret", Database = "Kept" };
+            Form shown = null;
+            EventHandler dismiss = delegate
+            {
+                shown = shown ?? Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                if (shown != null)
+                    shown.Close();
+            };
+            Application.Idle += dismiss;
+            editor.Controls["edtDatabase"].Controls.OfType<Button>().Single().PerformClick();
+            Application.Idle -= dismiss;
+            other.Stop();
+            Assert.NotNull(shown);
+            Assert.Equal("Kept", editor.Controls["edtDatabase"].Text);
         }
 
         /// <summary>Presses the Database button, picks a name in the chooser and presses one of its buttons.</summary>
@@ -190,7 +218,7 @@ namespace DBConvert.Tests
         {
             DataSet schema = new DataSet();
             DataTable table = schema.Tables.Add("AllTypes");
-            Type[] types = { typeof(int), typeof(string), typeof(string), typeof(Guid), typeof(DateTime), typeof(decimal), typeof(bool), typeof(double), typeof(byte[]), typeof(System.Drawing.Bitmap) };
+            Type[] types = { typeof(int), typeof(string), typeof(string), typeof(Guid), typeof(DateTime), typeof(decimal), typeof(bool), typeof(double), typeof(byte[]), typeof(System.Drawing.Bitmap), typeof(long), typeof(float), typeof(byte) };
             foreach (Type type in types)
                 table.Columns.Add("c" + table.Columns.Count, type);
             table.Columns[1].MaxLength = 20;
@@ -200,10 +228,10 @@ namespace DBConvert.Tests
             new SQLServerBuilder().CreateDatabase(this.server.Connection(name), schema);
 
             DataTable read = new SQLServerBuilder().CreateSchema(this.server.Connection(name)).Tables["AllTypes"];
-            Assert.Equal(types, read.Columns.Cast<DataColumn>().Select(c => c.DataType));
+            Assert.Equal(types.Select(t => t == typeof(float) ? typeof(double) : t == typeof(byte) ? typeof(int) : t), read.Columns.Cast<DataColumn>().Select(c => c.DataType));
             Assert.Equal(20, read.Columns[1].MaxLength);
             Assert.Equal(-1, read.Columns[2].MaxLength);
-            Assert.Equal(new object[] { "int", "nvarchar", "nvarchar", "uniqueidentifier", "datetime", "money", "bit", "float", "varbinary", "image" },
+            Assert.Equal(new object[] { "int", "nvarchar", "nvarchar", "uniqueidentifier", "datetime", "money", "bit", "float", "varbinary", "image", "bigint", "float", "int" },
                 this.server.Query(name, "SELECT * FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME='AllTypes'").Rows.Cast<DataRow>().Select(r => r["DATA_TYPE"]));
         }
     }

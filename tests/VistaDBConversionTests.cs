@@ -94,19 +94,22 @@ namespace DBConvert.Tests
         }
 
         [Fact]
-        public void VistaDBImageColumnBytesReachSqliteAndVistaDB()
+        public void VistaDBImageBigIntRealAndTinyIntColumnsReachSqliteAndVistaDB()
         {
             DataSet schema = new DataSet();
             DataTable staff = schema.Tables.Add("Staff");
             staff.Columns.Add("Id", typeof(int));
             staff.Columns.Add("Name", typeof(string)).MaxLength = 20;
             staff.Columns.Add("Photo", typeof(System.Drawing.Bitmap));
+            staff.Columns.Add("Badge", typeof(long));
+            staff.Columns.Add("Rating", typeof(float));
+            staff.Columns.Add("Level", typeof(byte));
             string vistaDB = TestData.NewPath(".vdb5");
             UniConnection connection = new UniConnection { Provider = "VistaDB5", DataSource = vistaDB };
             new VistaDBBuilder().CreateDatabase(connection, schema);
             byte[] photo = { 0, 1, 2, 255, 0, 39 };
             connection.Open();
-            new VistaDBBuilder().ExecSQL(connection, "INSERT INTO [Staff] ([Id],[Name],[Photo]) VALUES (?,?,?)", 1, "Ann", photo);
+            new VistaDBBuilder().ExecSQL(connection, "INSERT INTO [Staff] ([Id],[Name],[Photo],[Badge],[Rating],[Level]) VALUES (?,?,?,?,?,?)", 1, "Ann", photo, 5000000000L, 2.5f, (byte)200);
             new VistaDBBuilder().ExecSQL(connection, "INSERT INTO [Staff] ([Id],[Name]) VALUES (?,?)", 2, "Bob");
             connection.Close();
 
@@ -117,9 +120,10 @@ namespace DBConvert.Tests
 
                 TestData.Convert();
 
-                DataTable rows = TestData.Query(destination, "SELECT Name, Photo FROM Staff ORDER BY Id");
+                DataTable rows = TestData.Query(destination, "SELECT Name, Photo, Badge, Rating, Level FROM Staff ORDER BY Id");
                 Assert.Equal(new object[] { "Ann", "Bob" }, rows.Rows.Cast<DataRow>().Select(r => r["Name"]));
                 Assert.Equal(photo, rows.Rows[0]["Photo"]);
+                Assert.Equal(new object[] { 5000000000L, 2.5, 200L }, new[] { Convert.ToInt64(rows.Rows[0]["Badge"]), Convert.ToDouble(rows.Rows[0]["Rating"]), (object)Convert.ToInt64(rows.Rows[0]["Level"]) });
                 Assert.True(rows.Rows[1].IsNull("Photo"));
             }
         }

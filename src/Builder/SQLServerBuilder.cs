@@ -122,8 +122,7 @@ namespace DBConvert.Builder
                             dataColumns.Add(newColumn);
                         }
                         // Each supported type sets "typed". Any SQL type not listed here, such as
-                        // varchar, nchar, bigint, decimal or date, throws and stops the whole
-                        // schema read.
+                        // xml or sql_variant, throws and stops the whole schema read.
                         string dataType = column["DATA_TYPE"].ToString().ToLower();
                         bool typed = false;
 
@@ -135,7 +134,7 @@ namespace DBConvert.Builder
                             newColumn.DataType = typeof(Guid);
                         }
                         
-                        if (dataType == "float")
+                        if (dataType == "float" || dataType == "real")
                         {
                             typed = true;
                             newColumn.DataType = typeof(double);
@@ -147,7 +146,7 @@ namespace DBConvert.Builder
                             typed = true;
                         }
 
-                        if (dataType=="datetime")
+                        if (dataType == "datetime" || dataType == "date" || dataType == "datetime2" || dataType == "smalldatetime")
                         {
                             newColumn.DataType = typeof(DateTime);
                             typed = true;
@@ -155,20 +154,20 @@ namespace DBConvert.Builder
 
                         // A MaxLength of -1 marks an unbounded string. CreateTable turns it into
                         // nvarchar(MAX), and VistaDB turns it into NText.
-                        if (dataType == "text")
+                        if (dataType == "text" || dataType == "ntext")
                         {
                             newColumn.DataType = typeof(string);
                             newColumn.MaxLength = -1;
                             typed = true;
                         }
 
-                        if (dataType == "money")
+                        if (dataType == "money" || dataType == "smallmoney" || dataType == "decimal" || dataType == "numeric")
                         {
                             newColumn.DataType = typeof(decimal);
                             typed = true;
                         }
 
-                        if (dataType == "int" || dataType == "integer")
+                        if (dataType == "int" || dataType == "integer" || dataType == "smallint" || dataType == "tinyint")
                         {
                             newColumn.DataType = typeof(int);
                             newColumn.AutoIncrement = false;
@@ -179,22 +178,29 @@ namespace DBConvert.Builder
                             typed = true;
                         }
 
+                        if (dataType == "bigint")
+                        {
+                            newColumn.DataType = typeof(long);
+                            typed = true;
+                        }
+
                         if (dataType == "image")
                         {
                             newColumn.DataType = typeof(Bitmap);
                             typed = true;
                         }
 
-                        // CHARACTER_MAXIMUM_LENGTH is -1 for nvarchar(max), which gives the same
-                        // unbounded marker as text. For nvarchar(50) the value is 50.
-                        if (dataType.StartsWith("nvarchar"))
+                        // char, nchar, varchar and nvarchar. CHARACTER_MAXIMUM_LENGTH is -1 for
+                        // nvarchar(max), which gives the same unbounded marker as text. For
+                        // nvarchar(50) the value is 50.
+                        if (dataType.EndsWith("char"))
                         {
                             newColumn.DataType = typeof(string);
                             newColumn.MaxLength = Convert.ToInt32(column["CHARACTER_MAXIMUM_LENGTH"]);
                             typed = true;
                         }
 
-                        if (dataType == "varbinary")
+                        if (dataType == "varbinary" || dataType == "binary")
                         {
                             newColumn.DataType = typeof(byte[]);
                             typed = true;
@@ -283,9 +289,19 @@ namespace DBConvert.Builder
 
         private String BuildConnectionString(UniConnection Connection, string Catalog)
         {
-            // The credentials are copied from the UniConnection. Only SQL authentication is
-            // expressed in this string.
-            return string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3}", Connection.DataSource, Catalog, Connection.UserId, Connection.Password);
+            // The credentials are copied from the UniConnection; without a user it is Windows
+            // authentication. The builder quotes a value that holds ';', '=' or quotes.
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder { DataSource = Connection.DataSource, InitialCatalog = Catalog };
+            if (string.IsNullOrEmpty(Connection.UserId))
+            {
+                builder.IntegratedSecurity = true;
+            }
+            else
+            {
+                builder.UserID = Connection.UserId;
+                builder.Password = Connection.Password ?? string.Empty;
+            }
+            return builder.ConnectionString;
         }
 
         public bool DatabaseExists(SqlConnection db, String Catalog)
@@ -446,11 +462,14 @@ namespace DBConvert.Builder
                     sqlColumn = string.Format("\"{0}\" datetime", column.ColumnName);
                 }
 
-                // Int16 and Int64 are both narrowed to int. Int64 values beyond the int range will
-                // fail on insert.
-                if (column.DataType == typeof(Int16) || column.DataType == typeof(Int32) || column.DataType == typeof(Int64))
+                if (column.DataType == typeof(byte) || column.DataType == typeof(Int16) || column.DataType == typeof(Int32))
                 {
                     sqlColumn = string.Format("\"{0}\" int", column.ColumnName);
+                }
+
+                if (column.DataType == typeof(Int64))
+                {
+                    sqlColumn = string.Format("\"{0}\" bigint", column.ColumnName);
                 }
 
                 if (column.DataType == typeof(decimal))
@@ -468,7 +487,7 @@ namespace DBConvert.Builder
                     sqlColumn = string.Format("\"{0}\" image", column.ColumnName);
                 }
 
-                if (column.DataType == typeof(double))
+                if (column.DataType == typeof(double) || column.DataType == typeof(float))
                 {
                     sqlColumn = string.Format("\"{0}\" double precision", column.ColumnName);
                 }
@@ -495,9 +514,9 @@ namespace DBConvert.Builder
                         }
                     }
 
-                    // The comma depends on position, not on what has been emitted so far. If
-                    // column 0 was skipped, the statement starts with "(,".
-                    if (i > 0)
+                    // The comma depends on what has been emitted so far, so a skipped first column
+                    // leaves no stray comma.
+                    if (!sql.EndsWith("("))
                     {
                         sql += "," + sqlColumn;
                     }

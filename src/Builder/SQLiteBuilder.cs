@@ -50,7 +50,7 @@ namespace DBConvert.Builder
                             if (Convert.ToInt32(columnInfo["pk"]) > 0)
                                 primaries.Add(column);
                             // Types are lowercased and compared exactly, so "INTEGER" matches but
-                            // "bigint" or "varchar(50)" does not. An unmatched column keeps
+                            // "real" or "varchar(50)" does not. An unmatched column keeps
                             // DataColumn's default string type and is only traced.
                             string sqlType = columnInfo["type"].ToString().ToLower();
                             bool acceptType = false;
@@ -95,6 +95,11 @@ namespace DBConvert.Builder
                                     column.AutoIncrementSeed = identity;
                                 acceptType = true;
                             }
+                            if (sqlType == "bigint")
+                            {
+                                column.DataType = typeof(long);
+                                acceptType = true;
+                            }
                             if (sqlType == "image")
                             {
                                 column.DataType = typeof(Bitmap);
@@ -102,10 +107,12 @@ namespace DBConvert.Builder
                             }
                             if (sqlType.StartsWith("nvarchar"))
                             {
-                                // "nvarchar(50)" leaves "50", which gives MaxLength 50.
+                                // "nvarchar(50)" leaves "50", which gives MaxLength 50. No length, or
+                                // one that is not a number such as "max", gives -1, no limit.
                                 sqlType = sqlType.Replace("nvarchar", "").Trim(new char[] { '(', ')', ' ' });
                                 column.DataType = typeof(string);
-                                column.MaxLength = Convert.ToInt32(sqlType);
+                                int length;
+                                column.MaxLength = int.TryParse(sqlType, out length) ? length : -1;
                                 acceptType = true;
                             }
                             if (!acceptType)
@@ -230,7 +237,7 @@ namespace DBConvert.Builder
                 Trace.WriteLine(String.Format("{0} is {1}", column.ColumnName, column.DataType.Name));
                 string columnName = column.ColumnName.Replace("\"", "\"\"");
                 string ColumnSQL = String.Empty;
-                // Columns of any other type, such as float, get no SQL and are left out of the
+                // Columns of any other type, such as TimeSpan, get no SQL and are left out of the
                 // created table.
                 if (column.DataType == typeof(string))
                     ColumnSQL = String.Format("\"{0}\" nvarchar({1})", columnName, column.MaxLength);
@@ -238,15 +245,18 @@ namespace DBConvert.Builder
                     ColumnSQL = String.Format("\"{0}\" char(36)", columnName);
                 if (column.DataType == typeof(DateTime))
                     ColumnSQL = String.Format("\"{0}\" datetime", columnName);
-                if ((column.DataType == typeof(Int16)) || (column.DataType == typeof(int)) || (column.DataType == typeof(long)))
+                if ((column.DataType == typeof(byte)) || (column.DataType == typeof(Int16)) || (column.DataType == typeof(int)))
                     ColumnSQL = String.Format("\"{0}\" int", columnName);
+                // System.Data.SQLite reads an int column as 32 bits, so 64-bit values need bigint.
+                if (column.DataType == typeof(long))
+                    ColumnSQL = String.Format("\"{0}\" bigint", columnName);
                 if (column.DataType == typeof(decimal))
                     ColumnSQL = String.Format("\"{0}\" money", columnName);
                 if (column.DataType == typeof(bool))
                     ColumnSQL = String.Format("\"{0}\" bit", columnName);
                 if ((column.DataType == typeof(Bitmap)) || (column.DataType == typeof(byte[])))
                     ColumnSQL = String.Format("\"{0}\" image", columnName);
-                if (column.DataType == typeof(double))
+                if ((column.DataType == typeof(double)) || (column.DataType == typeof(float)))
                     ColumnSQL = String.Format("\"{0}\" double precision", columnName);
                 if (!String.IsNullOrEmpty(ColumnSQL))
                 {

@@ -73,7 +73,10 @@ namespace DBConvert.Builder
             }
             catch(Exception exc)
             {
+                // The error goes on to the caller, so an unreadable file stops the conversion
+                // instead of giving an incomplete schema.
                 Console.WriteLine(exc);
+                throw;
             }
             finally
             {
@@ -90,13 +93,19 @@ namespace DBConvert.Builder
                 System.IO.File.Delete(Connection.DataSource);
             }
 
-            // If any CreateTable throws, Close is skipped and the file is left open.
+            // The file is closed even when a CreateTable throws.
             var database = VistaDB.DDA.VistaDBEngine.Connections.OpenDDA().CreateDatabase(Connection.DataSource, true, null, 8, 0, false);
-            foreach (DataTable table in Schema.Tables)
+            try
             {
-                CreateTable(database, table);
+                foreach (DataTable table in Schema.Tables)
+                {
+                    CreateTable(database, table);
+                }
             }
-            database.Close();
+            finally
+            {
+                database.Close();
+            }
         }
 
         private void CreateTable(IVistaDBDatabase Database, DataTable Schema)
@@ -133,9 +142,19 @@ namespace DBConvert.Builder
                     tableSchema.AddColumn(column.ColumnName, VistaDBType.DateTime);
                 }
 
-                if (column.DataType == typeof(Int16) || column.DataType == typeof(Int32) || column.DataType == typeof(Int64))
+                if (column.DataType == typeof(byte))
+                {
+                    tableSchema.AddColumn(column.ColumnName, VistaDBType.TinyInt);
+                }
+
+                if (column.DataType == typeof(Int16) || column.DataType == typeof(Int32))
                 {
                     tableSchema.AddColumn(column.ColumnName, VistaDBType.Int);
+                }
+
+                if (column.DataType == typeof(Int64))
+                {
+                    tableSchema.AddColumn(column.ColumnName, VistaDBType.BigInt);
                 }
 
                 if (column.DataType == typeof(decimal))
@@ -159,8 +178,13 @@ namespace DBConvert.Builder
                     tableSchema.AddColumn(column.ColumnName, VistaDBType.Float);
                 }
 
+                if (column.DataType == typeof(float))
+                {
+                    tableSchema.AddColumn(column.ColumnName, VistaDBType.Real);
+                }
+
                 // This runs for every column, even one whose type had no AddColumn branch. Such a
-                // column, float for example, would have no matching column in tableSchema.
+                // column, TimeSpan for example, would have no matching column in tableSchema.
                 tableSchema.DefineColumnAttributes(column.ColumnName, column.AllowDBNull, false, false, false, null);
 
                 if (column.AutoIncrement)

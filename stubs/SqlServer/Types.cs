@@ -114,6 +114,7 @@ namespace SqlServerStandIn
     {
         private byte tds;
         private int size;
+        private byte scale;
 
         public ColumnType(string declared)
         {
@@ -131,10 +132,16 @@ namespace SqlServerStandIn
                 case "bigint": this.Fixed(0x26, 8); break;
                 case "bit": this.Fixed(0x68, 1); break;
                 case "float": case "double precision": case "real": case "double": this.Fixed(0x6D, 8); break;
-                case "money": this.Fixed(0x6E, 8); break;
-                case "datetime": this.Fixed(0x6F, 8); break;
+                case "money": case "smallmoney": this.Fixed(0x6E, 8); break;
+                case "datetime": case "date": case "datetime2": case "smalldatetime": this.Fixed(0x6F, 8); break;
+                case "decimal": case "numeric":
+                    // decimal(38, s), with s from the declared type: 17 bytes of sign and value.
+                    this.Fixed(0x6A, 17);
+                    string[] parts = declared.Split(',');
+                    this.scale = parts.Length > 1 ? byte.Parse(parts[1].TrimEnd(')', ' ')) : (byte)0;
+                    break;
                 case "uniqueidentifier": this.Fixed(0x24, 16); break;
-                case "varbinary": case "image": case "blob": this.tds = 0xA5; break;
+                case "varbinary": case "binary": case "image": case "blob": this.tds = 0xA5; break;
                 default:
                     // nvarchar(n) keeps its length; text, nvarchar(max) and the rest are nvarchar(max).
                     this.tds = 0xE7;
@@ -157,6 +164,11 @@ namespace SqlServerStandIn
             if (this.tds != 0xE7 && this.tds != 0xA5)
             {
                 writer.Write((byte)this.size);
+                if (this.tds == 0x6A)
+                {
+                    writer.Write((byte)38);
+                    writer.Write(this.scale);
+                }
                 return;
             }
             writer.Write((ushort)(this.size < 0 ? 0xFFFF : this.size));
@@ -210,6 +222,15 @@ namespace SqlServerStandIn
                     long money = (long)Math.Round(Convert.ToDecimal(value, CultureInfo.InvariantCulture) * 10000m);
                     writer.Write((int)(money >> 32));
                     writer.Write((uint)money);
+                    break;
+                case 0x6A:
+                    decimal number = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+                    int[] bits = decimal.GetBits(decimal.Truncate(Math.Abs(number) * (decimal)Math.Pow(10, this.scale)));
+                    writer.Write((byte)(number < 0 ? 0 : 1));
+                    writer.Write(bits[0]);
+                    writer.Write(bits[1]);
+                    writer.Write(bits[2]);
+                    writer.Write(0);
                     break;
                 case 0x6F:
                     Parameters.WriteDateTime(writer, value is DateTime ? (DateTime)value : DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture));

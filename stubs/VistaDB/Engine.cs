@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace VistaDB
 {
-    public enum VistaDBType { Bit, DateTime, Decimal, Float, Image, Int, NText, NVarChar, UniqueIdentifier }
+    public enum VistaDBType { Bit, DateTime, Decimal, Float, Image, Int, NText, NVarChar, UniqueIdentifier, BigInt, Real, TinyInt }
 
     public enum VistaDBDatabaseOpenMode { NonexclusiveReadOnly, NonexclusiveReadWrite }
 }
@@ -167,6 +167,9 @@ namespace VistaDB.DDA
                     case VistaDBType.UniqueIdentifier: return typeof(Guid);
                     case VistaDBType.DateTime: return typeof(DateTime);
                     case VistaDBType.Int: return typeof(int);
+                    case VistaDBType.BigInt: return typeof(long);
+                    case VistaDBType.Real: return typeof(float);
+                    case VistaDBType.TinyInt: return typeof(byte);
                     case VistaDBType.Decimal: return typeof(decimal);
                     case VistaDBType.Bit: return typeof(bool);
                     case VistaDBType.Image: return typeof(byte[]);

@@ -3,6 +3,8 @@ namespace DBConvert
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
+    using System.Text;
     using System.Xml;
 
     /// <summary>
@@ -70,9 +72,9 @@ namespace DBConvert
                 System.Diagnostics.Trace.WriteLine(ex.ToString());
                 // The backup sits beside the settings file with the extension changed:
                 // LocalSettings.config becomes LocalSettings.backup. A loaded backup is saved over
-                // the main file at once.
+                // the main file at once. A backup that fails too is not tried again.
                 var backupFile = Path.ChangeExtension(XmlDocumentName, ".backup");
-                if (File.Exists(backupFile))
+                if (File.Exists(backupFile) && fileName != backupFile)
                 {
                     LoadFromConfig(backupFile);
                     SaveConfig();
@@ -86,6 +88,7 @@ namespace DBConvert
                 // configuration element is then built and saved.
                 if (rootNode == null)
                 {
+                    xmlDoc.RemoveAll();
                     XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
                     rootNode = xmlDoc.CreateElement("configuration");
                     xmlDoc.InsertBefore(xmldecl, xmlDoc.DocumentElement);
@@ -217,7 +220,8 @@ namespace DBConvert
                 throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed."); ;
             }
 
-            foreach (XmlNode node in parentNode)
+            // A copy of the children is walked, so removing one does not end the loop early.
+            foreach (XmlNode node in parentNode.Cast<XmlNode>().ToList())
             {
                 if (node.Attributes["key"].Value == strKey)
                 {
@@ -400,7 +404,10 @@ namespace DBConvert
 
                     if (!string.IsNullOrEmpty(password))
                     {
-                        result = string.Format("{0};Password={1}", result, password);
+                        // Quoted where the password holds ';', '=' or quotes.
+                        StringBuilder withPassword = new StringBuilder(result);
+                        System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(withPassword, "Password", password);
+                        result = withPassword.ToString();
                     }
                     if (result.IndexOf("Transaction Mode") == -1)
                     {
@@ -425,7 +432,11 @@ namespace DBConvert
                     }
                     else
                     {
-                        result = string.Format("{0};User ID={1};Password={2}", result, user, password);
+                        // Quoted where the user or password holds ';', '=' or quotes.
+                        StringBuilder withLogin = new StringBuilder(result);
+                        System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(withLogin, "User ID", user);
+                        System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(withLogin, "Password", password);
+                        result = withLogin.ToString();
                     }
 
                     break;

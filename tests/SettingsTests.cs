@@ -79,6 +79,14 @@ namespace DBConvert.Tests
 
                 Assert.Equal("kept", LocalSettings.ReadString("Restore", "Key", "lost"));
                 Assert.Contains("kept", File.ReadAllText(LocalSettings.XmlDocumentName));
+
+                // With a corrupt backup too, the settings start empty and take new values.
+                File.WriteAllText(backup, "<configuration><Restore>");
+                File.WriteAllText(LocalSettings.XmlDocumentName, "<configuration><Restore>");
+                LocalSettings.LoadFromConfig(LocalSettings.XmlDocumentName);
+                Assert.Equal("lost", LocalSettings.ReadString("Restore", "Key", "lost"));
+                LocalSettings.WriteString("Restore", "Key", "new");
+                Assert.Contains("\"new\"", File.ReadAllText(LocalSettings.XmlDocumentName));
             }
             finally
             {

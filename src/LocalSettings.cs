@@ -2,6 +2,7 @@ namespace DBConvert
 {
     using System;
     using System.Collections.Generic;
+    using System.Data.Common;
     using System.IO;
     using System.Linq;
     using System.Text;
@@ -406,7 +407,7 @@ namespace DBConvert
                     {
                         // Quoted where the password holds ';', '=' or quotes.
                         StringBuilder withPassword = new StringBuilder(result);
-                        System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(withPassword, "Password", password);
+                        DbConnectionStringBuilder.AppendKeyValuePair(withPassword, "Password", password);
                         result = withPassword.ToString();
                     }
                     if (result.IndexOf("Transaction Mode") == -1)
@@ -434,8 +435,8 @@ namespace DBConvert
                     {
                         // Quoted where the user or password holds ';', '=' or quotes.
                         StringBuilder withLogin = new StringBuilder(result);
-                        System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(withLogin, "User ID", user);
-                        System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(withLogin, "Password", password);
+                        DbConnectionStringBuilder.AppendKeyValuePair(withLogin, "User ID", user);
+                        DbConnectionStringBuilder.AppendKeyValuePair(withLogin, "Password", password);
                         result = withLogin.ToString();
                     }
 

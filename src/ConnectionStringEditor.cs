@@ -156,7 +156,7 @@ namespace DBConvert
                 // A connection failure is shown in a message box, and the field keeps its text.
                 try
                 {
-                    var dbs = this.GetTableNames();
+                    var dbs = this.GetDatabaseNames();
                     this.edtDatabase.Text = DbChooser.ChooseDb(dbs, this.edtDatabase.Text);
                 }
                 catch (Exception ex)
@@ -205,7 +205,7 @@ namespace DBConvert
         /// Returns the user databases on the server in the editors, sorted by name. database_id
         /// above 4 skips the system databases master, tempdb, model and msdb.
         /// </summary>
-        private List<string> GetTableNames()
+        private List<string> GetDatabaseNames()
         {
             var dbs = new List<string>();
             using (DataTable table = new DataTable("Tables"))
@@ -241,8 +241,7 @@ namespace DBConvert
                 {
                     if (!row.IsNull("name"))
                     {
-                        string db = row["name"].ToString();
-                        dbs.Add(db);
+                        dbs.Add(row["name"].ToString());
                     }
                 }
             }

@@ -22,7 +22,7 @@ namespace DBConvert.Builder
 
             // Views are left out, so only base tables are copied. The names come back sorted by
             // TABLE_NAME.
-            DataTable table = base.GetData(Connection, "SELECT TABLE_NAME as name FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE <> 'VIEW' ORDER BY TABLE_NAME"); ;
+            DataTable table = base.GetData(Connection, "SELECT TABLE_NAME as name FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE <> 'VIEW' ORDER BY TABLE_NAME");
             if (table != null)
             {
                 foreach (DataRow row in table.Rows)
@@ -45,8 +45,8 @@ namespace DBConvert.Builder
             try
             {
                 List<string> tables = GetTableNames(Connection);
-                List<DataColumn> dataColumns = new List<DataColumn>();
-                List<string> indexData=new List<string>();
+                List<DataColumn> primaryKeyColumns = new List<DataColumn>();
+                List<string> primaryKeyNames=new List<string>();
 
                 foreach (string tableName in tables)
                 {
@@ -70,8 +70,8 @@ namespace DBConvert.Builder
 
                     // These lists are shared across tables, so they must be cleared for each
                     // table. Otherwise key columns from earlier tables would leak into later ones.
-                    dataColumns.Clear();
-                    indexData.Clear();
+                    primaryKeyColumns.Clear();
+                    primaryKeyNames.Clear();
 
                     // Returns one row per primary-key column. Rows are ordered by index_column_id,
                     // so a composite key keeps its declared column order.
@@ -105,7 +105,7 @@ namespace DBConvert.Builder
                     {
                         if (index.IsNull("ColumnName")==false)
                         {
-                            indexData.Add(index["ColumnName"].ToString());
+                            primaryKeyNames.Add(index["ColumnName"].ToString());
                         }
                     }
 
@@ -117,9 +117,9 @@ namespace DBConvert.Builder
                         newColumn.ColumnName = column["COLUMN_NAME"].ToString();
                         // Matching is by exact column name. A name that differs only in case would
                         // not be treated as a key column.
-                        if (indexData.IndexOf(newColumn.ColumnName) >= 0)
+                        if (primaryKeyNames.IndexOf(newColumn.ColumnName) >= 0)
                         {
-                            dataColumns.Add(newColumn);
+                            primaryKeyColumns.Add(newColumn);
                         }
                         // Each supported type sets "typed". Any SQL type not listed here, such as
                         // xml or sql_variant, throws and stops the whole schema read.
@@ -217,9 +217,9 @@ namespace DBConvert.Builder
                         newColumn.AllowDBNull = column["IS_NULLABLE"].ToString() == "YES";
                     }
                     // Tables with no primary key keep an empty PrimaryKey array.
-                    if (dataColumns.Count > 0)
+                    if (primaryKeyColumns.Count > 0)
                     {
-                        dataTable.PrimaryKey = dataColumns.ToArray();
+                        dataTable.PrimaryKey = primaryKeyColumns.ToArray();
                     }
                     Schema.Tables.Add(dataTable);
                 }
@@ -506,9 +506,9 @@ namespace DBConvert.Builder
 
                     // A single primary-key column gets PRIMARY KEY inline; a composite key is
                     // declared once after the columns.
-                    foreach (DataColumn column2 in Table.PrimaryKey)
+                    foreach (DataColumn keyColumn in Table.PrimaryKey)
                     {
-                        if (column2.ColumnName == column.ColumnName && Table.PrimaryKey.Length == 1)
+                        if (keyColumn.ColumnName == column.ColumnName && Table.PrimaryKey.Length == 1)
                         {
                             sqlColumn += " PRIMARY KEY";
                         }

@@ -24,7 +24,7 @@ namespace DBConvert.Builder
 
                 // typeid 1 selects table entries from the [database schema] system table. Names
                 // are trimmed, and errors are written to the console, which returns an empty list.
-                DataTable table = base.GetData(Connection, "select * from [database schema] where typeid = 1"); ;
+                DataTable table = base.GetData(Connection, "select * from [database schema] where typeid = 1");
                 if (table != null)
                 {
                     foreach (DataRow row in table.Rows)
@@ -108,15 +108,15 @@ namespace DBConvert.Builder
             }
         }
 
-        private void CreateTable(IVistaDBDatabase Database, DataTable Schema)
+        private void CreateTable(IVistaDBDatabase Database, DataTable Table)
         {
-            var tableSchema = Database.NewTable(Schema.TableName);
+            var tableSchema = Database.NewTable(Table.TableName);
             if (tableSchema == null)
             {
                 throw new Exception("Table creation failed");
             }
 
-            foreach (DataColumn column in Schema.Columns)
+            foreach (DataColumn column in Table.Columns)
             {
                 if (column.DataType == typeof(string))
                 {
@@ -193,15 +193,15 @@ namespace DBConvert.Builder
                 }
             }
 
-            if (Schema.PrimaryKey != null && Schema.PrimaryKey.Length > 0)
+            if (Table.PrimaryKey != null && Table.PrimaryKey.Length > 0)
             {
                 string pk = string.Empty;
-                for (int i = 0; i < Schema.PrimaryKey.Length; i++)
+                for (int i = 0; i < Table.PrimaryKey.Length; i++)
                 {
                     // Composite key columns are joined with ";" in DataTable order. For example, A
                     // and B give "A;B".
                     if (i > 0) pk += ";";
-                    pk += Schema.PrimaryKey[i].ColumnName;
+                    pk += Table.PrimaryKey[i].ColumnName;
                 }
                 if (!string.IsNullOrEmpty(pk))
                 {

@@ -178,11 +178,11 @@ namespace DBConvert
 
                 XmlNode newChildNode = xmlDoc.CreateNode(XmlNodeType.Element, "add", String.Empty);
 
-                XmlAttribute newAttribute = xmlDoc.CreateAttribute("key");
-                XmlAttribute newAttribute2 = xmlDoc.CreateAttribute("value");
+                XmlAttribute keyAttribute = xmlDoc.CreateAttribute("key");
+                XmlAttribute valueAttribute = xmlDoc.CreateAttribute("value");
 
-                newChildNode.Attributes.Append(newAttribute);
-                newChildNode.Attributes.Append(newAttribute2);
+                newChildNode.Attributes.Append(keyAttribute);
+                newChildNode.Attributes.Append(valueAttribute);
 
                 newChildNode.Attributes["key"].Value = strKey;
                 newChildNode.Attributes["value"].Value = strValue;
@@ -200,7 +200,7 @@ namespace DBConvert
         {
             if (!KeyExists(parentNode, strKey))
             {
-                throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed."); ;
+                throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed.");
             }
 
             // Every child with this key is updated, not just the first.
@@ -218,7 +218,7 @@ namespace DBConvert
         {
             if (!KeyExists(parentNode, strKey))
             {
-                throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed."); ;
+                throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed.");
             }
 
             // A copy of the children is walked, so removing one does not end the loop early.
@@ -256,14 +256,14 @@ namespace DBConvert
             InitializeXmlDoc();
             // SelectNode creates the section if it is missing, so a first write creates both the
             // section and the key.
-            XmlNode appSettings = LocalSettings.SelectNode(rootNode, strNode);
-            if (KeyExists(appSettings, strKey))
+            XmlNode section = LocalSettings.SelectNode(rootNode, strNode);
+            if (KeyExists(section, strKey))
             {
-                UpdateKey(appSettings, strKey, strValue);
+                UpdateKey(section, strKey, strValue);
             }
             else
             {
-                AddKey(appSettings, strKey, strValue);
+                AddKey(section, strKey, strValue);
             }
             SaveConfig();
         }
@@ -276,10 +276,10 @@ namespace DBConvert
         public static string ReadString(string strNode, string strKey, string strDefaultValue)
         {
             InitializeXmlDoc();
-            XmlNode appSettings = LocalSettings.SelectNode(rootNode, strNode);
-            if (KeyExists(appSettings, strKey))
+            XmlNode section = LocalSettings.SelectNode(rootNode, strNode);
+            if (KeyExists(section, strKey))
             {
-                foreach (XmlNode node in appSettings)
+                foreach (XmlNode node in section)
                 {
                     if (node.Attributes["key"].Value == strKey)
                     {

@@ -76,10 +76,8 @@ namespace DBConvert.Builder
                     else
                         if (Parameters[i].GetType() != typeof(DateTime))
                         {
-                            object x = Parameters[i];
-                            if (x != null)
-                                Trace.WriteLine(String.Format("Parameter '{0}'={1} ({2})", Command.Parameters[i].ParameterName, x, Parameters[i].GetType()));
-                            Command.Parameters[i].Value = x;
+                            Trace.WriteLine(String.Format("Parameter '{0}'={1} ({2})", Command.Parameters[i].ParameterName, Parameters[i], Parameters[i].GetType()));
+                            Command.Parameters[i].Value = Parameters[i];
                         }
                         else
                             // A date is handed on as a DateTime, so seconds and fractions are kept

@@ -230,7 +230,7 @@ namespace DBConvert
 
         void IDisposable.Dispose()
         {
-            ((IDisposable)this.commandBuilder).Dispose();
+            this.commandBuilder.Dispose();
         }
 
         public IDbCommand GetInsertCommand()
